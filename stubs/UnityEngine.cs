@@ -160,7 +160,7 @@ namespace UnityEngine
         internal readonly List<Transform> children = new List<Transform>();
 
         public Vector3 localScale { get; set; } = Vector3.one;
-        public Transform parent { get { return parentTransform; } set { SetParent(value, true); } }
+        public Transform parent { get { return parentTransform; } }
 
         public void SetParent(Transform value, bool worldPositionStays)
         {

@@ -24,9 +24,10 @@ internal sealed class Session : IDisposable
 
     internal Session(string config = null)
     {
-        foreach (string file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Assets"), "*", SearchOption.AllDirectories))
+        string shipped = Path.Combine(AppContext.BaseDirectory, "Assets");
+        foreach (string file in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
         {
-            string target = Path.Combine(Assets, Path.GetRelativePath(Path.Combine(AppContext.BaseDirectory, "Assets"), file));
+            string target = Path.Combine(Assets, Path.GetRelativePath(shipped, file));
             Directory.CreateDirectory(Path.GetDirectoryName(target));
             File.Copy(file, target);
         }
