@@ -35,7 +35,7 @@ namespace LantaDex.Loading
         private bool originalPreserveAspect;
         private Image.Type originalType;
         private int originalSiblingIndex;
-        private int nextIndex;
+        private int currentIndex;
         private bool armed;
         private bool overlayCreated;
 
@@ -52,7 +52,7 @@ namespace LantaDex.Loading
             this.sequence.Clear();
             foreach (var sprite in this.assets.GetLoadingSprites()) if (sprite != null) this.sequence.Add(sprite);
             if (this.sequence.Count == 0) return;
-            this.nextIndex = 0; this.armed = true;
+            this.currentIndex = 0; this.armed = true;
         }
 
         internal void Attach(SceneLoader loader)
@@ -162,7 +162,7 @@ namespace LantaDex.Loading
                 {
                     // Wraps with the list length; with one sprite the index stays 0 and the same
                     // sprite crossfades onto itself.
-                    this.nextIndex = (this.nextIndex + 1) % this.sequence.Count;
+                    this.currentIndex = (this.currentIndex + 1) % this.sequence.Count;
                     this.StartFade(this.CurrentSprite());
                     nextSwapAt = Time.unscaledTime + Mathf.Max(0.1f, this.config.ImageIntervalSeconds.Value);
                 }
@@ -271,10 +271,10 @@ namespace LantaDex.Loading
         private static void DestroyOwnedObject(Component component) { if (component != null) UnityEngine.Object.Destroy(component.gameObject); }
         private bool CanApply() { return this.config.Enabled.Value && this.config.LoadingEnabled.Value; }
         /// <summary>
-        /// nextIndex is always kept below Count by the modulo in the rotation, and Arm resets it to
-        /// 0.
+        /// currentIndex is always kept below Count by the modulo in the rotation, and Arm resets
+        /// it to 0.
         /// </summary>
-        private Sprite CurrentSprite() { return this.sequence.Count == 0 ? null : this.sequence[this.nextIndex]; }
+        private Sprite CurrentSprite() { return this.sequence.Count == 0 ? null : this.sequence[this.currentIndex]; }
 
         private static Image FindSceneLoaderBackground(SceneLoader loader)
         {
