@@ -213,7 +213,7 @@ namespace LantaDex.Menu
             }
             initializationWatch.Stop();
             performanceLogged = true;
-            log("[LantaDex] UI initialization: " + initializationWatch.ElapsedMilliseconds.ToString() + " ms");
+            log("[LantaDex] UI initialization: " + initializationWatch.ElapsedMilliseconds + " ms");
             initializationWatch = null;
         }
 
