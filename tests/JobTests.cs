@@ -6,7 +6,7 @@ using UnityEngine.UI;
 using Xunit;
 
 /// <summary>
-/// One test a job of shared/JOBS.md, through the plug-in as the host starts it.
+/// One test for each thing the plug-in does, through the plug-in as the host starts it.
 /// </summary>
 public class JobTests
 {
