@@ -8,7 +8,7 @@ using Xunit;
 /// <summary>
 /// One test for each thing the plug-in does, through the plug-in as the host starts it.
 /// </summary>
-public class JobTests
+public class FeatureTests
 {
     [Fact]
     public void LoadsBindsPatchesAndUnloads()
